@@ -130,10 +130,10 @@ namespace MelvaRel
             try { Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false); } catch (Exception) { }
             MessageBox.Show("MelvaRel has been removed.", "MelvaRel", MessageBoxButtons.OK, MessageBoxIcon.Information);
             // The install folder may still hold this running exe — clean up after we exit.
-            const string de = "/c ping 127.0.0.1 -n 4 > nul & rmdir /s /q \"{0}\" & rmdir /s /q \"{1}\"";
+            const string cleanup = "/c ping 127.0.0.1 -n 4 > nul & rmdir /s /q \"{0}\" & rmdir /s /q \"{1}\"";
             try
             {
-                Process.Start(new ProcessStartInfo("cmd.exe", string.Format(de, Program.InstallDir, Program.DataDir))
+                Process.Start(new ProcessStartInfo("cmd.exe", string.Format(cleanup, Program.InstallDir, Program.DataDir))
                 { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden });
             }
             catch (Exception) { }

@@ -147,7 +147,7 @@ namespace MelvaRel
                 // Only for debugging the printer shim: port 0 (normal) keeps the debugging port off.
                 if (opts.DebugPort > 0) extra += " --remote-debugging-port=" + opts.DebugPort;
                 env = await CoreWebView2Environment.CreateAsync(null,
-                    System.IO.Path.Combine(Program.DataDir, "WebView2"),
+                    Path.Combine(Program.DataDir, "WebView2"),
                     new CoreWebView2EnvironmentOptions(extra));
                 await web.EnsureCoreWebView2Async(env);
 
@@ -652,7 +652,7 @@ namespace MelvaRel
 
         static void KeepAwake(bool on)
         {
-            SetThreadExecutionState(on ? (uint)0x80000001 : 0x80000000);   // never sleep, but let the screen turn off
+            SetThreadExecutionState(on ? 0x80000001 : 0x80000000);   // never sleep, but let the screen turn off
         }
 
         // ---------------------------------------------------------------- test page
